@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using Newtonsoft.Json;
+using DalreZa.Entities;
+
+namespace DalreZa.Common
+{
+    public class CcsServices
+    {
+        private static SocketClient _socketClient;
+        static CcsServices()
+        {
+            _socketClient = SocketClient.Instance;
+        }
+
+        public static CCS GetCcs(int id)
+        {
+            if (!System.IO.File.Exists("Servers.json"))
+            {
+                File.Create("Servers.json").Close();
+            }
+            StreamReader sr = File.OpenText("Servers.json");
+            string ccsString = sr.ReadToEnd();
+            sr.Close();
+            var ccs = new CCS();
+            try
+            {
+                ccs = JsonConvert.DeserializeObject<List<CCS>>(ccsString).Where(x => x.id == id).FirstOrDefault();
+                return ccs;
+
+            }
+            catch (Exception ex)
+            {
+                var msg = ex.Message;
+            }
+
+            return ccs;
+        }
+
+        public static async Task UnsubscribeAll(CCS ccs)
+        {
+            await _socketClient.UnsubscribeAll(ccs);
+        }
+
+        public static async Task<bool> SubscribeToStream(CCS ccs, ushort fepuId, ushort streamID, string MediaPlayerId)
+        {
+            bool res = false;
+            try
+            {
+                res = await _socketClient.SubscribeToStream(ccs, fepuId, streamID, MediaPlayerId);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return res;
+        }
+
+        public static async Task<bool> UnsubscribeFromStream(CCS ccs, ushort streamID, ushort fepuId)
+        {
+            bool res = false;
+            try
+            {
+                res = await _socketClient.UnsubscribeFromStream(ccs, streamID, fepuId);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return res;
+        }
+
+        public static async Task<bool> ChangeStreamProfile(CCS ccs, ushort streamID, ushort fepuId, ProfileOption newProfile = null, CameraOption newCamera = null)
+        {
+            return await _socketClient.ModifyStream(ccs, streamID, fepuId, newProfile, newCamera);
+        }
+
+        public static async Task<bool> StartDownload(ushort fepuId, ushort streamId, int cameraId, DateTime utcDateTime, int durationMinutes, Guid clientId)
+        {
+            return await _socketClient.StartDownload(fepuId, streamId, cameraId, utcDateTime, durationMinutes, clientId);
+        }
+        public static async Task<bool> StartDownload(ushort fepuId, ushort streamId, int cameraId, string filename, Guid clientId)
+        {
+            return await _socketClient.StartDownload(fepuId, streamId, cameraId, filename, clientId);
+        }
+        public static async Task<bool> CancelDownload(CCS ccs, ushort fepuId, ushort streamId, ushort downloadId)
+        {
+            return await _socketClient.CancelDownload(ccs, fepuId, streamId, downloadId);
+        }
+
+        public static async Task<bool> GetRecordedFileList(ushort fepuId, ushort streamId, int requestId, DateTime utcStartDateTime, DateTime utcEndDateTime)
+        {
+            return await _socketClient.GetRecordedFileList(fepuId, streamId, requestId, utcStartDateTime, utcEndDateTime);
+        }
+
+        public static async Task<bool> PTZStart(CCS ccs, ushort fepuId, ushort streamId, DalreZa.Entities.PTZ ptz)
+        {
+            return await _socketClient.PTZStart(new CCS(), fepuId, streamId, ptz);
+        }
+        public static async Task<bool> PTZGoto(CCS ccs, ushort fepuId, ushort streamId, ushort index)
+        {
+            return await _socketClient.PTZGotoPreset(new CCS(), fepuId, streamId, index);
+        }
+
+        public static async Task<bool> PTZRequestPresets(CCS ccs, ushort fepuId, ushort streamId)
+        {
+            bool res = false;
+            try
+            {
+                res = await _socketClient.PTZRequestPresets(new CCS(), fepuId, streamId);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return res;
+        }
+        public static async Task<bool> PTZSavePreset(CCS ccs, ushort fepuId, ushort streamId, string presetName)
+        {
+            bool res = false;
+            try
+            {
+                res = await _socketClient.PTZSavePreset(new CCS(), fepuId, streamId, presetName);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return res;
+        }
+    }
+}
