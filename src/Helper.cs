@@ -65,6 +65,10 @@ namespace DalreZa.Common
             OutboundMessage retval = new OutboundMessage();
 
             byte[] payload = new byte[response.Length - 6];
+            Array.Copy(response, 6, payload, 0, payload.Length);
+            retval.MessageId = response[..2];
+            retval.PayloadLength = response[2..6];
+            retval.Payload = payload;
 
             return retval;
         }

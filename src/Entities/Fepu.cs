@@ -1,0 +1,8 @@
+namespace DalreZa.Entities
+{
+    public class Fepu
+    {
+        public ushort id { get; set; }
+        public string name { get; set; }
+    }
+}
