@@ -227,6 +227,16 @@ namespace DalreZa.Common
                                 selectAndInvokeProcessor = FepuCapabilitiesResponseEvent;
                                 payloadBytes = ReadPayloadBytes(reader, packetPayloadLength);
                                 payload = Encoding.UTF8.GetString(payloadBytes);
+                                try
+                                {
+                                    JObject capabilities = JObject.Parse(payload);
+                                    fepuId = (ushort)capabilities["fepuid"];
+                                    streamId = (ushort)capabilities["streamid"];
+                                }
+                                catch (Exception)
+                                {
+                                    Serilog.Log.Warning("Unable to read FEPU capabilities: " + payload);
+                                }
                                 break;
 
                             //PING
@@ -373,7 +383,7 @@ namespace DalreZa.Common
                             inboundMessage.StreamId = streamId;
                             inboundMessage.Payload = payloadBytes;
                         }
-                        else if (messageId == 9)
+                        else if (messageId == 9 || messageId == 135)
                         {
                             inboundMessage.FepuId = fepuId;
                             inboundMessage.StreamId = streamId;

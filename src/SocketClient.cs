@@ -494,22 +494,25 @@ namespace DalreZa.Common
 
         public async Task<bool> StopStream(CCS ccs, ushort streamId, ushort fepuId)
         {
-                // The payload carries only the stream id, sent as a string.
                 await Send(MessageIDEnum.STREAM_STOP,
                 new
                 {
-                    streamid = streamId.ToString()
+                    streamid = streamId,
+                    fepu_id = fepuId
                 });
 
                 return true;
         }
 
         /// <summary>
-        /// Only empties the local dictionary; nothing is sent to the server.
+        /// Unsubscribes from every stream in Subscriptions, each through UnsubscribeFromStream.
         /// </summary>
         public async Task UnsubscribeAll(CCS ccs)
         {
-            Subscriptions.Clear();
+            foreach (var sub in Subscriptions.Values)
+            {
+                await UnsubscribeFromStream(ccs, sub.StreamId, sub.FepuId);
+            }
         }
 
         public async Task<bool> SubscribeToStream(CCS ccs, ushort fepuId, ushort streamId, string mediaPlayerId)

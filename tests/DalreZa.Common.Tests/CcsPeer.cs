@@ -59,7 +59,7 @@ namespace DalreZa.Common.Tests
         {
             var frame = await Read();
             Assert.Equal((ushort)id, frame.Id);
-            return JObject.Parse(Encoding.UTF8.GetString(frame.Payload));
+            return JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(frame.Payload), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
         }
 
         private async Task<byte[]> ReadBytes(int count)
