@@ -416,6 +416,7 @@ namespace DalreZa.Common
                         selectAndInvokeProcessor(this, inboundMessage);
                     }
                 }
+                _running = false;
                 ConnectionLostEvent?.Invoke(this);
             }
             catch

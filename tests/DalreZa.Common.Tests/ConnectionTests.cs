@@ -92,6 +92,22 @@ namespace DalreZa.Common.Tests
         }
 
         [Fact]
+        public async Task Disconnect_FromAnEventHandler_StopsTheReader()
+        {
+            Action<object, InboundMessage> disconnect = (_, _) => Client.DisconnectAsync();
+            Reader.PongReceivedEvent += disconnect;
+            try
+            {
+                await Raised(nameof(Reader.ConnectionLostEvent), () => Peer.Write(U16(1), I32(7)));
+            }
+            finally
+            {
+                Reader.PongReceivedEvent -= disconnect;
+            }
+            Assert.False(Reader.IsRunning);
+        }
+
+        [Fact]
         public async Task Ping_Pong_EchoTheirFourBytes()
         {
             await Client.PingCcs();
