@@ -129,12 +129,25 @@ namespace DalreZa.Common.Tests
 
         public async Task DisposeAsync()
         {
-            if (Reader.IsRunning)
+            // Hooked before IsRunning is read: the reader turns IsRunning false before it raises
+            // ConnectionLost, so one that stops in between is not waited for in vain.
+            var lost = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Action<object> onLost = _ => lost.TrySetResult();
+            Reader.ConnectionLostEvent += onLost;
+            try
             {
-                await Raised(nameof(CcsStreamReader.ConnectionLostEvent), Client.DisconnectAsync);
+                if (Reader.IsRunning)
+                {
+                    await Client.DisconnectAsync();
+                    await lost.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                }
             }
-            Client.Reset();
-            Peer.Dispose();
+            finally
+            {
+                Reader.ConnectionLostEvent -= onLost;
+                Client.Reset();
+                Peer.Dispose();
+            }
         }
 
         /// <summary>
