@@ -295,6 +295,10 @@ namespace DalreZa.Common
                         // ValidateServerCertificate deciding whether to accept it.
                         await ((SslStream)_stream).AuthenticateAsClientAsync(_host);
                     }
+                } catch (AuthenticationException)
+                {
+                    Reset();
+                    throw;
                 } catch (AggregateException e)
                 {
                     if (e.InnerException is SocketException || e.InnerException is AuthenticationException)
@@ -328,7 +332,7 @@ namespace DalreZa.Common
         /// Blocks the calling thread. The connect and the handshake each get the full timeout, so
         /// the worst case is about twice the timeout. A connect that is too slow throws
         /// TimeoutException and a handshake that is too slow throws AuthenticationException, and
-        /// neither is wrapped.
+        /// neither is wrapped. A failure resets the socket, so a retry connects and shakes hands anew.
         /// </summary>
         public bool ConnectAsync(TimeSpan timeout)
         {
@@ -338,6 +342,7 @@ namespace DalreZa.Common
                 {
                     if (! _tcp.ConnectAsync(_host, _port).Wait(timeout))
                     {
+                        Reset();
                         throw new TimeoutException();
                     }
 
@@ -355,6 +360,7 @@ namespace DalreZa.Common
                         _stream.WriteTimeout = SendTimeout;
                         if (!((SslStream)_stream).AuthenticateAsClientAsync(_host).Wait(timeout))
                         {
+                            Reset();
                             throw new AuthenticationException();
                         }
                     }
@@ -364,6 +370,7 @@ namespace DalreZa.Common
                     // Failures inside Wait arrive wrapped in AggregateException. Socket and
                     // authentication errors are rethrown unwrapped so callers can catch those
                     // types directly; any other error is rethrown as the aggregate.
+                    Reset();
                     if (e.InnerException is SocketException || e.InnerException is AuthenticationException)
                         throw e.InnerException;
                     else

@@ -63,12 +63,20 @@ namespace DalreZa.Common.Tests
         }
 
         [Fact]
-        public void Connect_OverTls_RefusesAnUntrustedCertificate()
+        public async Task Connect_OverTls_RefusesAnUntrustedCertificate_AgainOnARetry()
         {
             using var certificate = SelfSignedCertificate();
-            _ = Peer.Accept(certificate);
-
-            Assert.Throws<AuthenticationException>(() => Client.Connect(new CCS { Url = "127.0.0.1", Port = Peer.Port, Ssl = true }));
+            var ccs = new CCS { Url = "127.0.0.1", Port = Peer.Port, Ssl = true };
+            for (int attempt = 0; attempt < 2; attempt++)
+            {
+                _ = Peer.Accept(certificate);
+                Assert.Throws<AuthenticationException>(() => Client.Connect(ccs));
+            }
+            for (int attempt = 0; attempt < 2; attempt++)
+            {
+                _ = Peer.Accept(certificate);
+                await Assert.ThrowsAsync<AuthenticationException>(() => Client.Connect2(ccs));
+            }
         }
     }
 
