@@ -26,7 +26,7 @@ namespace DalreZa.Common
             StreamReader sr = File.OpenText("Servers.json");
             string ccsString = sr.ReadToEnd();
             sr.Close();
-            var ccs = new CCS();
+            CCS ccs = null;
             try
             {
                 ccs = JsonConvert.DeserializeObject<List<CCS>>(ccsString).Where(x => x.id == id).FirstOrDefault();
@@ -99,11 +99,11 @@ namespace DalreZa.Common
 
         public static async Task<bool> PTZStart(CCS ccs, ushort fepuId, ushort streamId, DalreZa.Entities.PTZ ptz)
         {
-            return await _socketClient.PTZStart(new CCS(), fepuId, streamId, ptz);
+            return await _socketClient.PTZStart(ccs, fepuId, streamId, ptz);
         }
         public static async Task<bool> PTZGoto(CCS ccs, ushort fepuId, ushort streamId, ushort index)
         {
-            return await _socketClient.PTZGotoPreset(new CCS(), fepuId, streamId, index);
+            return await _socketClient.PTZGotoPreset(ccs, fepuId, streamId, index);
         }
 
         public static async Task<bool> PTZRequestPresets(CCS ccs, ushort fepuId, ushort streamId)
@@ -111,7 +111,7 @@ namespace DalreZa.Common
             bool res = false;
             try
             {
-                res = await _socketClient.PTZRequestPresets(new CCS(), fepuId, streamId);
+                res = await _socketClient.PTZRequestPresets(ccs, fepuId, streamId);
             }
             catch (Exception)
             {
@@ -124,7 +124,7 @@ namespace DalreZa.Common
             bool res = false;
             try
             {
-                res = await _socketClient.PTZSavePreset(new CCS(), fepuId, streamId, presetName);
+                res = await _socketClient.PTZSavePreset(ccs, fepuId, streamId, presetName);
             }
             catch (Exception)
             {

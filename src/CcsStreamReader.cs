@@ -419,8 +419,9 @@ namespace DalreZa.Common
                 _running = false;
                 ConnectionLostEvent?.Invoke(this);
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error(ex, $"[{Thread.CurrentThread.ManagedThreadId}] The reader stopped on an error.");
                 _running = false;
                 if (ConnectionLostEvent != null)
                 {

@@ -71,14 +71,14 @@ namespace DalreZa.Common
             // Wait for either the response or the timeout to expire, whichever comes first.
             await Task.WhenAny(tcs.Task, Task.Delay(timeout));
 
-            // Still incomplete means the delay finished first. The returned value is the field
-            // that the handler set just before completing the task.
+            // Still incomplete means the delay finished first. The returned value is the response
+            // that completed this call's task.
             if (!tcs.Task.IsCompleted)
             {
                 throw new IOException("Timeout waiting for CCS to respond.");
             }
 
-            return _loginResponse;
+            return tcs.Task.Result;
         }
 
         private void SocketClientOnClientLoginResponseEvent(Object sender, InboundMessage message)
