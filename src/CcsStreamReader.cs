@@ -15,7 +15,7 @@ namespace DalreZa.Common
         public string CCSVersionConnected { get; set; }
         private ManualResetEvent ShutdownEvent { get; set; }
         private bool _running = false;
-        public int ReceiveTimeout { get; private set; } = -1;
+        public int ReceiveTimeout { get; private set; } = Timeout.Infinite;
         public event Action<object, InboundMessage> ClientLoginResponseEvent = (x, e) => { };
         public event Action<object, InboundMessage> ClientPermissionsEvent = (x, e) => { };
         public event Action<object, InboundMessage> FepuListResponseEvent = (x, e) => { };
@@ -121,7 +121,7 @@ namespace DalreZa.Common
                         ushort streamId = 0;
                         ushort fepuId = 0;
                         ushort sequence = 0;
-                        byte packettypeenum = 0x0;
+                        byte packetType = 0x0;
                         byte[] payloadBytes = null;
                         string payload = "";
 
@@ -279,7 +279,7 @@ namespace DalreZa.Common
                                 fepuId = (ushort)IPAddress.NetworkToHostOrder(reader.ReadInt16());
                                 streamId = (ushort)IPAddress.NetworkToHostOrder(reader.ReadInt16());
                                 sequence = (ushort)IPAddress.NetworkToHostOrder(reader.ReadInt16());
-                                packettypeenum = (byte)reader.ReadByte();
+                                packetType = reader.ReadByte();
                                 payloadBytes = ReadPayloadBytes(reader, packetPayloadLength - 7);
                                 break;
 
@@ -367,7 +367,7 @@ namespace DalreZa.Common
                             inboundMessage.FepuId = fepuId;
                             inboundMessage.StreamId = streamId;
                             inboundMessage.Sequence = sequence;
-                            inboundMessage.PacketType = (Entities.Enum.EncoderPacketType)packettypeenum;
+                            inboundMessage.PacketType = (Entities.Enum.EncoderPacketType)packetType;
                             inboundMessage.Payload = payloadBytes;
                         }
                         else if (messageId == 145)
