@@ -17,7 +17,6 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
 using System.Threading.Tasks;
 using DalreZa.Entities;
 using DalreZa.Entities.Enum;
@@ -112,9 +111,7 @@ namespace DalreZa.Common
             int runningBytesRead = 0;
             while (runningBytesRead < payloadLength)
             {
-                int lastSegmentStart = runningBytesRead;
-                int bytesRead = await _stream.ReadAsync(payload, runningBytesRead, payloadLength - runningBytesRead);
-                runningBytesRead = lastSegmentStart + bytesRead;
+                runningBytesRead += await _stream.ReadAsync(payload, runningBytesRead, payloadLength - runningBytesRead);
             }
 
             string retval = Encoding.UTF8.GetString(payload);
@@ -156,8 +153,7 @@ namespace DalreZa.Common
             string streamName = $"{message.FepuId}/{message.StreamId}";
             if (Subscriptions.TryGetValue(streamName, out Subscription sub))
             {
-                var StreamInfo = JsonConvert.DeserializeObject<StreamInfo>(message.PayloadContent);
-                sub.StreamInfo = StreamInfo;
+                sub.StreamInfo = JsonConvert.DeserializeObject<StreamInfo>(message.PayloadContent);
             }
         }
         /// <summary>
@@ -408,7 +404,6 @@ namespace DalreZa.Common
         {
             this.loginAuthToken = loginToken;
 
-            // ADDED MACHINE ID
             string jsonMessage = null;
 
             // Method 0 sends the password. Method 1 sends the digest fields in its place and adds
@@ -470,9 +465,9 @@ namespace DalreZa.Common
             var message = new OutboundMessage
             {
                 // messageId for GET_FEPUS is 132
-                MessageId = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Convert.ToInt16(MessageIDEnum.GET_FEPUS)))),
+                MessageId = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(Convert.ToInt16(MessageIDEnum.GET_FEPUS))),
                 // Payload with 0-length.
-                PayloadLength = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(Convert.ToInt32(0))),
+                PayloadLength = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(0)),
             };
             await _stream.WriteAsync(message.ToByteArray());
 
@@ -558,7 +553,7 @@ namespace DalreZa.Common
         /// </returns>
         public async Task<bool> UnsubscribeFromStream(CCS ccs, ushort streamId, ushort fepuId)
         {
-            if (!Subscriptions.TryRemove($"{fepuId}/{streamId}", out Subscription foo))
+            if (!Subscriptions.TryRemove($"{fepuId}/{streamId}", out _))
             {
                 Log.Warning($"Unable to remove {fepuId}/{streamId} from SUBSCRIPTION");
             }
