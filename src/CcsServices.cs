@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using Newtonsoft.Json;
 using DalreZa.Entities;
 
@@ -33,9 +32,8 @@ namespace DalreZa.Common
                 return ccs;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
             }
 
             return ccs;
@@ -48,30 +46,26 @@ namespace DalreZa.Common
 
         public static async Task<bool> SubscribeToStream(CCS ccs, ushort fepuId, ushort streamID, string MediaPlayerId)
         {
-            bool res = false;
             try
             {
-                res = await _socketClient.SubscribeToStream(ccs, fepuId, streamID, MediaPlayerId);
+                return await _socketClient.SubscribeToStream(ccs, fepuId, streamID, MediaPlayerId);
             }
             catch (Exception)
             {
                 return false;
             }
-            return res;
         }
 
         public static async Task<bool> UnsubscribeFromStream(CCS ccs, ushort streamID, ushort fepuId)
         {
-            bool res = false;
             try
             {
-                res = await _socketClient.UnsubscribeFromStream(ccs, streamID, fepuId);
+                return await _socketClient.UnsubscribeFromStream(ccs, streamID, fepuId);
             }
             catch (Exception)
             {
                 return false;
             }
-            return res;
         }
 
         public static async Task<bool> ChangeStreamProfile(CCS ccs, ushort streamID, ushort fepuId, ProfileOption newProfile = null, CameraOption newCamera = null)
@@ -108,29 +102,25 @@ namespace DalreZa.Common
 
         public static async Task<bool> PTZRequestPresets(CCS ccs, ushort fepuId, ushort streamId)
         {
-            bool res = false;
             try
             {
-                res = await _socketClient.PTZRequestPresets(ccs, fepuId, streamId);
+                return await _socketClient.PTZRequestPresets(ccs, fepuId, streamId);
             }
             catch (Exception)
             {
                 return false;
             }
-            return res;
         }
         public static async Task<bool> PTZSavePreset(CCS ccs, ushort fepuId, ushort streamId, string presetName)
         {
-            bool res = false;
             try
             {
-                res = await _socketClient.PTZSavePreset(ccs, fepuId, streamId, presetName);
+                return await _socketClient.PTZSavePreset(ccs, fepuId, streamId, presetName);
             }
             catch (Exception)
             {
                 return false;
             }
-            return res;
         }
     }
 }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows;
 using DalreZa.Entities;
 using DalreZa.Entities.Enum;
 

@@ -14,7 +14,6 @@ namespace DalreZa.Common
 	using Newtonsoft.Json;
 	using Serilog;
     using System.IO;
-    using System.Text.Json;
 
     public class UserServices : IDisposable
     {
